@@ -114,7 +114,7 @@ namespace GenesisBootstrap
                     if (total > 0)
                     {
                         double ratio = Math.Min(1.0, (double)downloaded / (double)total);
-                        percent = 10 + (int)Math.Round(ratio * 65.0);
+                        percent = 10 + (int)Math.Round(ratio * 65.0, MidpointRounding.AwayFromZero);
                     }
                     window.SetStatus("Downloading Genesis Launcher...", percent);
                 };
