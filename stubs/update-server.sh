@@ -8,9 +8,9 @@ port=${2:-8765}
 here=$(cd "$(dirname "$0")" && pwd)
 site="$here/site"
 
-dotnet build "$here/GenesisClient/GenesisClient.csproj" -o "$here/GenesisClient/bin/out" >&2
+dotnet build "$here/GenesisClient/GenesisClient.csproj" >&2
 rm -rf "$site" && mkdir -p "$site"
-python3 - "$here/GenesisClient/bin/out/GenesisClient.exe" "$site" "$version" "$port" <<'PY'
+python3 - "$here/GenesisClient/bin/Debug/net48/GenesisClient.exe" "$site" "$version" "$port" <<'PY'
 import hashlib, json, sys, zipfile
 exe, site, version, port = sys.argv[1:]
 with zipfile.ZipFile(site + "/launcher.zip", "w") as z:

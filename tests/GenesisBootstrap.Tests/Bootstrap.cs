@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -95,13 +94,20 @@ namespace GenesisBootstrap.Tests
             }
         }
 
-        /// <summary>Waits for the launcher stand-in to record its start in the folder it was started in.</summary>
-        public int Starts(string folder)
+        /// <summary>
+        /// Counts the starts the launcher stand-in recorded in the folder it was started in,
+        /// waiting up to ten seconds for the expected count, since it runs on after the bootstrapper.
+        /// </summary>
+        public int Starts(string folder, int expected)
         {
             string file = Path.Combine(folder, "started.txt");
-            for (int i = 0; i < 100 && !File.Exists(file); i++) Thread.Sleep(100);
-            Thread.Sleep(300);
-            return File.Exists(file) ? File.ReadAllLines(file).Length : 0;
+            int count = 0;
+            for (int i = 0; i < 100 && count < expected; i++)
+            {
+                if (i > 0) Thread.Sleep(100);
+                count = File.Exists(file) ? File.ReadAllLines(file).Length : 0;
+            }
+            return count;
         }
 
         void Listen()

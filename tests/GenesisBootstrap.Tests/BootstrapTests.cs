@@ -41,7 +41,7 @@ namespace GenesisBootstrap.Tests
             Assert.Equal(new[] { "/manifest.json", "/1.0.0.zip" }, b.Requests);
             Assert.True(File.Exists(Path.Combine(b.Launcher, "GenesisClient.exe")));
             Assert.Equal("1.0.0", b.InstalledVersion);
-            Assert.Equal(1, b.Starts(b.Launcher));
+            Assert.Equal(1, b.Starts(b.Launcher, 1));
             Assert.Empty(Directory.GetFiles(b.TempDir, "GenesisLauncher-*.zip.part"));
             Assert.Equal(new[] { "Launcher" }, Directory.GetDirectories(b.Genesis).Select(Path.GetFileName));
         }
@@ -56,7 +56,7 @@ namespace GenesisBootstrap.Tests
 
             Assert.Contains("/2.0.0.zip", b.Requests);
             Assert.False(File.Exists(Path.Combine(b.Launcher, "old.txt")));
-            Assert.Equal(1, b.Starts(b.Launcher));
+            Assert.Equal(1, b.Starts(b.Launcher, 1));
             Assert.Equal(new[] { "Launcher" }, Directory.GetDirectories(b.Genesis).Select(Path.GetFileName));
         }
 
@@ -72,7 +72,7 @@ namespace GenesisBootstrap.Tests
 
             Assert.Equal(new[] { "/manifest.json" }, b.Requests);
             Assert.Equal("1.0.0-RC", b.InstalledVersion);
-            Assert.Equal(2, b.Starts(b.Launcher));
+            Assert.Equal(2, b.Starts(b.Launcher, 2));
         }
 
         [Fact]
@@ -89,7 +89,7 @@ namespace GenesisBootstrap.Tests
             installed.StopServer();
             Assert.False(installed.Run(installed.BaseUrl + "manifest.json"));
             Assert.Contains("Manifest error: System.Net.WebException", installed.LogText);
-            Assert.Equal(2, installed.Starts(installed.Launcher));
+            Assert.Equal(2, installed.Starts(installed.Launcher, 2));
         }
 
         [Fact]
@@ -112,7 +112,7 @@ namespace GenesisBootstrap.Tests
                 Assert.Contains("Manifest error: System.IO.InvalidDataException: " + error, b.LogText);
             }
 
-            Assert.Equal(4, b.Starts(b.Launcher));
+            Assert.Equal(4, b.Starts(b.Launcher, 4));
             Assert.Equal(1, b.Requests.Count(r => r.EndsWith(".zip")));
             Assert.Equal("1.0.0", b.InstalledVersion);
         }
@@ -139,7 +139,7 @@ namespace GenesisBootstrap.Tests
             b.Offer("4.0.0", Bootstrap.Zip(("bin/Other.exe", Bootstrap.ClientExe)), exe: "Other.exe");
             Assert.False(b.Run(b.BaseUrl + "manifest.json"));
             Assert.Equal("4.0.0", b.InstalledVersion);
-            Assert.Equal(1, b.Starts(Path.Combine(b.Launcher, "bin")));
+            Assert.Equal(1, b.Starts(Path.Combine(b.Launcher, "bin"), 1));
         }
     }
 }
