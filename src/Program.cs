@@ -141,10 +141,13 @@ namespace GenesisBootstrap
                 }
 
                 // Swap order: the old install is moved aside before the new one is moved into
-                // place, so launcherRoot is briefly absent but never mixed.
+                // place, so launcherRoot is briefly absent but never mixed; if the second move
+                // fails, the old install is moved back.
                 SafeDeleteDirectory(backupRoot);
-                if (Directory.Exists(launcherRoot)) Directory.Move(launcherRoot, backupRoot);
-                Directory.Move(extractRoot, launcherRoot);
+                bool movedAside = Directory.Exists(launcherRoot);
+                if (movedAside) Directory.Move(launcherRoot, backupRoot);
+                try { Directory.Move(extractRoot, launcherRoot); }
+                catch { if (movedAside) Directory.Move(backupRoot, launcherRoot); throw; }
                 // The version file is written only after the move succeeds, so a failed install
                 // leaves the old version on record and the next run retries.
                 File.WriteAllText(Path.Combine(launcherRoot, "launcher-version.txt"), manifest.version ?? "", Encoding.UTF8);
