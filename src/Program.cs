@@ -113,7 +113,7 @@ namespace GenesisBootstrap
                     int percent = 10;
                     if (total > 0)
                     {
-                        double ratio = Math.Min(1.0, (double)downloaded / (double)total);
+                        double ratio = Math.Min(1.0, (double)downloaded / total);
                         percent = 10 + (int)Math.Round(ratio * 65.0, MidpointRounding.AwayFromZero);
                     }
                     window.SetStatus("Downloading Genesis Launcher...", percent);
